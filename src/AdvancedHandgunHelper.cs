@@ -318,7 +318,7 @@ public class AdvancedHandgunHelper : MonoBehaviour
 
         if (Handgun.Slide != null)
         {
-            // GetSlideLerpBetweenLockAndFore() returns 1.0 when locked and 0.0 when fully forward
+            // GetSlideLerpBetweenLockAndFore() returns 0.0 when locked back and 1.0 when fully forward
             overtravelLerp = 1f - Handgun.Slide.GetSlideLerpBetweenLockAndFore();
         }
 

@@ -252,9 +252,10 @@ public class MarsPistolController : MonoBehaviour
                         Debug.Log($"[MarsPistolController] Bolt claws extracting cartridge backward into lifter cradle at progress {rearwardProgress:F2}");
                     }
 
-                    // Extract next round from magazine into lifter proxy
+                    // Extract next round from magazine into lifter proxy; the flag records whether
+                    // a round was really there to take.
+                    _hasExtractedThisCycle = Handgun.Magazine != null && Handgun.Magazine.HasARound();
                     Handgun.ExtractRound();
-                    _hasExtractedThisCycle = true;
                 }
 
                 // Check if recoil reached maximum rear or travel limit

@@ -396,6 +396,9 @@ public class RealisticSpeedloader : Speedloader
                 }
                 else if (_activeRSTrigger != null && _activeRSTrigger.Shotgun != null)
                 {
+                        // Kept here because releasing the hand ends the interaction, which
+                        // disengages and clears _activeRSTrigger.
+                        RevolvingShotgun shotgun = _activeRSTrigger.Shotgun;
                         if (hand != null)
                         {
                                 // On the shotgun path the hand releases the loader before it is
@@ -404,7 +407,7 @@ public class RealisticSpeedloader : Speedloader
                                 hand.EndInteractionIfHeld(this);
                         }
 
-                        _activeRSTrigger.Shotgun.LoadCylinder(this);
+                        shotgun.LoadCylinder(this);
 
                         DisengageFromCylinder();
 
