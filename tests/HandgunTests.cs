@@ -146,7 +146,7 @@ public class MarsPistolControllerTests : EngineTest
         Assert.Equal(1, r.Magazine.m_numRounds);
         Assert.True(r.Proxy.IsFull);
         Assert.False(r.Gun.IsSlideCatchEngaged());
-        Assert.Equal(r.Gun.transform.Find("RoundPos_Chamber").position.ToString(), r.Proxy.ProxyRound.position.ToString());
+        Near(r.Gun.transform.Find("RoundPos_Chamber").position, r.Proxy.ProxyRound.position);
         Near(0f, c.Bolt.localEulerAngles.z);
         Near(0.02f, c.Barrel.localPosition.z);
     }
@@ -159,7 +159,7 @@ public class MarsPistolControllerTests : EngineTest
         Rigs.Steps(2);
         Near(-0.02f, c.Barrel.localPosition.z);
         Vector3 mid = Vector3.Lerp(c.RoundPos_Magazine.position, c.RoundPos_OnLifter.position, 0.5f);
-        Assert.Equal(mid.ToString(), r.Proxy.ProxyRound.position.ToString());
+        Near(mid, r.Proxy.ProxyRound.position);
 
         Rigs.SetSlide(r, -0.08f);
         Rigs.Steps(1);
@@ -171,7 +171,7 @@ public class MarsPistolControllerTests : EngineTest
         Rigs.Steps(6);
         Assert.Equal("SlideReturning", Rigs.MarsState(c));
         Near(320f, c.Elevator.localEulerAngles.x);
-        Assert.Equal(c.RoundPos_OnLifter.position.ToString(), r.Proxy.ProxyRound.position.ToString());
+        Near(c.RoundPos_OnLifter.position, r.Proxy.ProxyRound.position);
     }
 
     [Fact]

@@ -52,13 +52,13 @@ public class AdvanceToggleableBayonetTests : EngineTest
         Near(0.7f, slide.Blade.localPosition.z);
         slide.Toggle.SimpleInteraction(slide.Hand);
         Rigs.Steps(30);
-        Assert.Equal(new Vector3(0f, -0.03f, 0f).ToString(), new Vector3(slide.Blade.localPosition.x, slide.Blade.localPosition.y, 0f).ToString());
+        Near(new Vector3(0f, -0.03f, 0f), new Vector3(slide.Blade.localPosition.x, slide.Blade.localPosition.y, 0f));
         Assert.InRange(slide.Blade.localPosition.z, 0.94f, 0.95f);
 
         Rigs.BayonetRig turn = Rigs.BayonetRifle(t => { t.MotionAxis = AdvanceToggleableBayonet.BayonetAxis.Y; t.Value_Open = 90f; });
         turn.Toggle.SimpleInteraction(turn.Hand);
         Rigs.Steps(30);
-        Assert.Equal(new Vector3(1f, 0f, 0f).ToString(), turn.Blade.forward.ToString());
+        Near(new Vector3(1f, 0f, 0f), turn.Blade.forward);
     }
 
     [Fact]

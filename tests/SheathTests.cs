@@ -20,7 +20,7 @@ public class SheathTests : EngineTest
 
         r.Hand.Input.Pos += new Vector3(0.05f, 0f, 0f);
         Rigs.PushHand(r.Hand, -0.15f);
-        Assert.Equal(new Vector3(0f, 1f, -0.1f).ToString(), r.Bayonet.transform.position.ToString());
+        Near(new Vector3(0f, 1f, -0.1f), r.Bayonet.transform.position);
 
         Rigs.PushHand(r.Hand, 0.02f);
         Assert.Equal(LinearBayonet.BayonetState.Sheathed, r.Bayonet.CurrentState);
