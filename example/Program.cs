@@ -9,7 +9,7 @@ public static class Program
 {
     public static void Main()
     {
-        foreach (Action section in new Action[] { Bayonet, HandgunHelper, Stock, ClipRemoval, Flaregun, Ladder, Mars, Speedloader, Sheath, Decocker, Vaporizer })
+        foreach (Action section in new Action[] { Bayonet, HandgunHelper, Stock, ClipRemoval, FlaregunBarrel, Ladder, Mars, Speedloader, Sheath, Decocker, Vaporizer })
         {
             EngineLoop.Clear();
             section();
@@ -110,9 +110,9 @@ public static class Program
         Job(6, $"clip removal: spring slam knocks clip out {slam.Weapon.Clip == null}; push 3.5 m/s on a full clip (needs 3) knocks out {fast.Weapon.Clip == null}; push 2.5 m/s keeps clip {slow.Weapon.Clip != null} and bolt clamped at z {F(slow.Bolt.transform.localPosition.z)}; lockout holds bolt at z {F(locked.Bolt.transform.localPosition.z)} with clip {locked.Weapon.Clip != null}");
     }
 
-    private static void Flaregun()
+    private static void FlaregunBarrel()
     {
-        Rigs.FlaregunRig r = Rigs.Flaregun(60f);
+        Rigs.FlaregunRig r = Rigs.FlarePistol(60f);
         r.BarrelHand.Input.Pos = r.OpenPos;
         r.Grip.BeginInteraction(r.BarrelHand);
         Vector3 stroke = r.ClosedPos - r.OpenPos;
@@ -126,7 +126,7 @@ public static class Program
         Rigs.Steps(1);
         bool altGrip = r.Gun.AltGrip == r.Grip && r.Grip.FunctionalityEnabled;
 
-        r = Rigs.Flaregun(60f);
+        r = Rigs.FlarePistol(60f);
         r.BarrelHand.Input.Pos = r.OpenPos;
         r.Grip.BeginInteraction(r.BarrelHand);
         r.BarrelHand.Input.Pos = r.OpenPos + (r.ClosedPos - r.OpenPos) * 0.3f;
@@ -134,9 +134,9 @@ public static class Program
         Rigs.Steps(1);
         string fast = r.Gun.m_hingeState.ToString();
 
-        r = Rigs.Flaregun(60f);
+        r = Rigs.FlarePistol(60f);
         r.Gun.BeginInteraction(r.GunHand);
-        r.Gun.m_hingeState = global::FistVR.Flaregun.HingeState.Closing;
+        r.Gun.m_hingeState = Flaregun.HingeState.Closing;
         Rigs.Steps(1);
         string cancelled = r.Gun.m_hingeState.ToString();
         Rigs.Steps(60);

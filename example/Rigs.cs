@@ -208,7 +208,7 @@ public static class Rigs
     public class FlaregunRig { public Flaregun Gun; public FlaregunBarrelHandle Grip; public FVRViveHand GunHand; public FVRViveHand BarrelHand; public Vector3 OpenPos; public Vector3 ClosedPos; }
 
     /// <summary>The barrel grip sits under the hinge, 0.15 ahead of it; the gun is then broken open.</summary>
-    public static FlaregunRig Flaregun(float rotOut)
+    public static FlaregunRig FlarePistol(float rotOut)
     {
         GameObject root = Prefab("Flaregun");
         FlaregunRig r = new FlaregunRig { GunHand = Hand(), BarrelHand = Hand() };
@@ -220,7 +220,7 @@ public static class Rigs
         root.SetActive(true);
         r.ClosedPos = new Vector3(0f, 0f, 0.15f);
         r.OpenPos = Quaternion.AngleAxis(rotOut, Vector3.right) * r.ClosedPos;
-        r.Gun.m_hingeState = global::FistVR.Flaregun.HingeState.Open;
+        r.Gun.m_hingeState = Flaregun.HingeState.Open;
         r.Gun.SetAnimatedComponent(r.Gun.Hinge, rotOut, FVRPhysicalObject.InterpStyle.Rotation, FVRPhysicalObject.Axis.X);
         return r;
     }

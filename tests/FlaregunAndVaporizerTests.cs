@@ -6,7 +6,7 @@ public class FlaregunBarrelHandleTests : EngineTest
 {
     private static Rigs.FlaregunRig Grabbed(float rotOut)
     {
-        Rigs.FlaregunRig r = Rigs.Flaregun(rotOut);
+        Rigs.FlaregunRig r = Rigs.FlarePistol(rotOut);
         r.BarrelHand.Input.Pos = r.OpenPos;
         r.Grip.BeginInteraction(r.BarrelHand);
         return r;
@@ -49,7 +49,7 @@ public class FlaregunBarrelHandleTests : EngineTest
     [Fact]
     public void LetGoTheBarrelHangsOpenAndAWristFlickSwingsItShut()
     {
-        Rigs.FlaregunRig r = Rigs.Flaregun(60f);
+        Rigs.FlaregunRig r = Rigs.FlarePistol(60f);
         r.Gun.BeginInteraction(r.GunHand);
         r.Gun.m_hingeState = Flaregun.HingeState.Closing;
         Rigs.Steps(1);
@@ -70,7 +70,7 @@ public class FlaregunBarrelHandleTests : EngineTest
     [Fact]
     public void NoLatchBeforeTheBarrelWasArmedOpenAndNoSpeedLatchBelowFifteenPercent()
     {
-        Rigs.FlaregunRig r = Rigs.Flaregun(60f);
+        Rigs.FlaregunRig r = Rigs.FlarePistol(60f);
         r.Gun.m_hingeState = Flaregun.HingeState.Closing;
         r.BarrelHand.Input.Pos = r.ClosedPos;
         r.Grip.BeginInteraction(r.BarrelHand);
@@ -94,7 +94,7 @@ public class FlaregunBarrelHandleTests : EngineTest
         HandAt(r, 0.8f);
         Assert.Equal(Flaregun.HingeState.Closed, r.Gun.m_hingeState);
 
-        r = Rigs.Flaregun(-60f);
+        r = Rigs.FlarePistol(-60f);
         r.Gun.BeginInteraction(r.GunHand);
         r.Gun.SetAnimatedComponent(r.Gun.Hinge, -20f, FVRPhysicalObject.InterpStyle.Rotation, FVRPhysicalObject.Axis.X);
         Rigs.Steps(60);
