@@ -112,26 +112,17 @@ public static class Program
 
     private static void FlaregunBarrel()
     {
-        Rigs.FlaregunRig r = Rigs.FlarePistol(60f);
-        r.BarrelHand.Input.Pos = r.OpenPos;
-        r.Grip.BeginInteraction(r.BarrelHand);
-        Vector3 stroke = r.ClosedPos - r.OpenPos;
-        r.BarrelHand.Input.Pos = r.OpenPos + stroke * 0.5f;
-        Rigs.Steps(1);
+        Rigs.FlaregunRig r = Rigs.FlarePistolGrabbed(60f);
+        Rigs.BarrelHandAt(r, 0.5f);
         float half = r.Gun.Hinge.localEulerAngles.x;
-        r.BarrelHand.Input.Pos = r.OpenPos + stroke * 0.8f;
-        Rigs.Steps(1);
+        Rigs.BarrelHandAt(r, 0.8f);
         string byHand = $"{r.Gun.m_hingeState}, hinge {F(r.Gun.Hinge.localEulerAngles.x)}, buzzes {r.BarrelHand.Buzzes.Count}";
         r.Gun.BeginInteraction(r.GunHand);
         Rigs.Steps(1);
         bool altGrip = r.Gun.AltGrip == r.Grip && r.Grip.FunctionalityEnabled;
 
-        r = Rigs.FlarePistol(60f);
-        r.BarrelHand.Input.Pos = r.OpenPos;
-        r.Grip.BeginInteraction(r.BarrelHand);
-        r.BarrelHand.Input.Pos = r.OpenPos + (r.ClosedPos - r.OpenPos) * 0.3f;
-        r.BarrelHand.Input.VelLinearWorld = (r.ClosedPos - r.OpenPos).normalized * 2f;
-        Rigs.Steps(1);
+        r = Rigs.FlarePistolGrabbed(60f);
+        Rigs.BarrelHandAt(r, 0.3f, 2f);
         string fast = r.Gun.m_hingeState.ToString();
 
         r = Rigs.FlarePistol(60f);

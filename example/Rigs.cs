@@ -225,6 +225,23 @@ public static class Rigs
         return r;
     }
 
+    /// <summary>A flare pistol broken open, its barrel grabbed by the second hand at the open point.</summary>
+    public static FlaregunRig FlarePistolGrabbed(float rotOut)
+    {
+        FlaregunRig r = FlarePistol(rotOut);
+        r.BarrelHand.Input.Pos = r.OpenPos;
+        r.Grip.BeginInteraction(r.BarrelHand);
+        return r;
+    }
+
+    /// <summary>Puts the barrel hand at progress along the closing stroke, moving along it at speed, for one frame.</summary>
+    public static void BarrelHandAt(FlaregunRig r, float progress, float speed = 0f)
+    {
+        r.BarrelHand.Input.Pos = Vector3.Lerp(r.OpenPos, r.ClosedPos, progress);
+        r.BarrelHand.Input.VelLinearWorld = (r.ClosedPos - r.OpenPos).normalized * speed;
+        EngineLoop.Step(Frame);
+    }
+
     // ---- LadderSightMaker beside a LadderSight ----
     public class LadderRig { public LadderSight Sight; public LadderSightMaker Maker; public Transform Ladder; public Transform Bead; }
 

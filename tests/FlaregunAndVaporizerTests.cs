@@ -4,32 +4,17 @@ using Xunit;
 
 public class FlaregunBarrelHandleTests : EngineTest
 {
-    private static Rigs.FlaregunRig Grabbed(float rotOut)
-    {
-        Rigs.FlaregunRig r = Rigs.FlarePistol(rotOut);
-        r.BarrelHand.Input.Pos = r.OpenPos;
-        r.Grip.BeginInteraction(r.BarrelHand);
-        return r;
-    }
-
-    private static void HandAt(Rigs.FlaregunRig r, float progress, float speed = 0f)
-    {
-        r.BarrelHand.Input.Pos = Vector3.Lerp(r.OpenPos, r.ClosedPos, progress);
-        r.BarrelHand.Input.VelLinearWorld = (r.ClosedPos - r.OpenPos).normalized * speed;
-        Rigs.Steps(1);
-    }
-
     private static float Hinge(Rigs.FlaregunRig r) => Vector3.Angle(Vector3.forward, r.Grip.transform.position.normalized);
 
     [Fact]
     public void TheBarrelClosesByHandPositionOrSpeedAndThenServesAsTheAltGrip()
     {
-        Rigs.FlaregunRig r = Grabbed(60f);
-        HandAt(r, 0.5f, 0.5f);
+        Rigs.FlaregunRig r = Rigs.FlarePistolGrabbed(60f);
+        Rigs.BarrelHandAt(r, 0.5f, 0.5f);
         Assert.False(r.Grip.FunctionalityEnabled);
         Near(30f, Hinge(r));
         Assert.Equal(Flaregun.HingeState.Open, r.Gun.m_hingeState);
-        HandAt(r, 0.75f);
+        Rigs.BarrelHandAt(r, 0.75f);
         Assert.Equal(Flaregun.HingeState.Closed, r.Gun.m_hingeState);
         Near(0f, Hinge(r));
         Assert.Single(r.BarrelHand.Buzzes);
@@ -41,8 +26,8 @@ public class FlaregunBarrelHandleTests : EngineTest
         r.Grip.EndInteraction(r.BarrelHand);
         Assert.Null(r.Gun.AltGrip);
 
-        r = Grabbed(60f);
-        HandAt(r, 0.2f, 1.2f);
+        r = Rigs.FlarePistolGrabbed(60f);
+        Rigs.BarrelHandAt(r, 0.2f, 1.2f);
         Assert.Equal(Flaregun.HingeState.Closed, r.Gun.m_hingeState);
     }
 
@@ -74,24 +59,24 @@ public class FlaregunBarrelHandleTests : EngineTest
         r.Gun.m_hingeState = Flaregun.HingeState.Closing;
         r.BarrelHand.Input.Pos = r.ClosedPos;
         r.Grip.BeginInteraction(r.BarrelHand);
-        HandAt(r, 0.9f);
+        Rigs.BarrelHandAt(r, 0.9f);
         Assert.Equal(Flaregun.HingeState.Open, r.Gun.m_hingeState);
-        HandAt(r, 0.3f);
-        HandAt(r, 0.9f);
+        Rigs.BarrelHandAt(r, 0.3f);
+        Rigs.BarrelHandAt(r, 0.9f);
         Assert.Equal(Flaregun.HingeState.Closed, r.Gun.m_hingeState);
 
-        r = Grabbed(60f);
-        HandAt(r, 0.1f, 5f);
+        r = Rigs.FlarePistolGrabbed(60f);
+        Rigs.BarrelHandAt(r, 0.1f, 5f);
         Assert.Equal(Flaregun.HingeState.Open, r.Gun.m_hingeState);
     }
 
     [Fact]
     public void AHingeOpeningTheOtherWayHangsAndClosesTheSame()
     {
-        Rigs.FlaregunRig r = Grabbed(-60f);
-        HandAt(r, 0.5f);
+        Rigs.FlaregunRig r = Rigs.FlarePistolGrabbed(-60f);
+        Rigs.BarrelHandAt(r, 0.5f);
         Near(330f, r.Gun.Hinge.localEulerAngles.x);
-        HandAt(r, 0.8f);
+        Rigs.BarrelHandAt(r, 0.8f);
         Assert.Equal(Flaregun.HingeState.Closed, r.Gun.m_hingeState);
 
         r = Rigs.FlarePistol(-60f);

@@ -110,11 +110,9 @@ namespace FistVR
         {
             if (Magazine == null || !Magazine.HasARound()) return;
             Magazine.m_numRounds--;
-            Transform proxy = transform.Find("m_proxyRound");
-            if (proxy != null && proxy.GetComponent<FVRFirearmMovingProxyRound>() != null)
-            {
-                proxy.GetComponent<FVRFirearmMovingProxyRound>().IsFull = true;
-            }
+            Transform proxyTransform = transform.Find("m_proxyRound");
+            FVRFirearmMovingProxyRound proxy = proxyTransform != null ? proxyTransform.GetComponent<FVRFirearmMovingProxyRound>() : null;
+            if (proxy != null) proxy.IsFull = true;
         }
 
         public void EjectExtractedRound()
