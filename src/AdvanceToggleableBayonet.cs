@@ -197,8 +197,7 @@ public class AdvanceToggleableBayonet : FVRInteractiveObject
 
             if (EnableDebugLogging)
             {
-                // This line reads m_fa without a null check, unlike the audio calls above.
-                Debug.Log("[AdvanceToggleableBayonet] Bayonet Deployed. BladeLength set to: " + m_fa.MP.BladeLength.ToString("F2"));
+                Debug.Log("[AdvanceToggleableBayonet] Bayonet Deployed. BladeLength set to: " + BladeLength.ToString("F2"));
             }
         }
         else

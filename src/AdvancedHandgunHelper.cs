@@ -216,6 +216,35 @@ public class AdvancedHandgunHelper : MonoBehaviour
             // Single Action Break Tuning
             Handgun.TriggerBreakThreshold = 2.0f; // > 1.0 to bypass native trigger break
 
+            // Fix native Double Action 2-frame fire delay. It runs on the first cocked frame,
+            // before the single action break, which then sees the shot through m_hasFiredThisPull.
+            if (FixDoubleActionSlapBug && !m_wasHammerCockedLastFrame)
+            {
+                if (isHammerCocked)
+                {
+                    // Native game processed a cocking transition this frame
+                    if (Handgun.Slide != null && Handgun.Slide.CurPos == HandgunSlide.SlidePos.Forward)
+                    {
+                        if (!Handgun.IsSafetyEngaged && (!Handgun.HasMagazineSafety || Handgun.Magazine != null))
+                        {
+                            float currentTriggerVal = GetTriggerFloat();
+                            // This compares the handgun's own internal trigger value, not the
+                            // controller value, and allows 5 percent slack; with the default 0.85
+                            // a value of 0.8075 or more counts.
+                            if (currentTriggerVal >= DoubleActionBreakThreshold * 0.95f)
+                            {
+                                if (EnableDebugLogging)
+                                {
+                                    Debug.Log("[AdvancedHandgunHelper] Double Action slap condition detected. Discharging sear on current frame.");
+                                }
+                                m_hasFiredThisPull = true;
+                                Handgun.ReleaseSeer();
+                            }
+                        }
+                    }
+                }
+            }
+
             // After a single action shot this flag blocks a second break until the trigger has
             // gone back past the reset point, acting as the disconnector.
             if (m_hasFiredThisPull)
@@ -267,34 +296,6 @@ public class AdvancedHandgunHelper : MonoBehaviour
             if (currentTriggerFloat <= resetThreshold)
             {
                 m_hasFiredThisPull = false;
-            }
-
-            // Fix native Double Action 2-frame fire delay
-            if (FixDoubleActionSlapBug && !m_wasHammerCockedLastFrame)
-            {
-                if (isHammerCocked)
-                {
-                    // Native game processed a cocking transition this frame
-                    if (Handgun.Slide != null && Handgun.Slide.CurPos == HandgunSlide.SlidePos.Forward)
-                    {
-                        if (!Handgun.IsSafetyEngaged && (!Handgun.HasMagazineSafety || Handgun.Magazine != null))
-                        {
-                            float currentTriggerVal = GetTriggerFloat();
-                            // This compares the handgun's own internal trigger value, not the
-                            // controller value, and allows 5 percent slack; with the default 0.85
-                            // a value of 0.8075 or more counts.
-                            if (currentTriggerVal >= DoubleActionBreakThreshold * 0.95f)
-                            {
-                                if (EnableDebugLogging)
-                                {
-                                    Debug.Log("[AdvancedHandgunHelper] Double Action slap condition detected. Discharging sear on current frame.");
-                                }
-                                m_hasFiredThisPull = true;
-                                Handgun.ReleaseSeer();
-                            }
-                        }
-                    }
-                }
             }
         }
 

@@ -196,7 +196,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         {
             // The lock point must be crossed from more than 2 mm behind to catch a bolt that
             // passes it within one frame.
-            bool crossedLock = m_lastBoltZ < (weaponLockZ - 0.002f) && currentZ >= (weaponLockZ - 0.015f);
+            bool crossedLock = m_lastBoltZ < (weaponLockZ - 0.002f) && currentZ >= (weaponLockZ - 0.002f);
             // Going from locked to unlocked also counts as a slam even when the position barely
             // changes.
             bool slammed = m_lastBoltLocked && !m_bolt.IsBoltLocked();

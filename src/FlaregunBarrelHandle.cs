@@ -127,11 +127,11 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         // Cancel the built-in closing animation and keep the breach open
         if (TargetFlaregun.m_hingeState == Flaregun.HingeState.Closing)
         {
-            // Any Closing state the gun enters on its own is turned back to Open every frame, so
-            // closing only happens through SnapShutFromPhysics.
+            // Any Closing state the gun enters on its own is turned back to Open, at the fully open
+            // pose, every frame, so closing only happens through SnapShutFromPhysics.
             TargetFlaregun.m_hingeState = Flaregun.HingeState.Open;
-            TargetFlaregun.m_hingeLerp = 0f;
-            m_currentAngle = 0f;
+            TargetFlaregun.m_hingeLerp = 1f;
+            m_currentAngle = TargetFlaregun.RotOut;
             m_angularVelocity = 0f;
             m_hasOpened = false;
         }
@@ -247,9 +247,9 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
             }
         }
 
-        // Example: RotOut 60 and ArmLatchThreshold 0.4 arm latching once the swing passes 24
-        // degrees.
-        if (Mathf.Abs(m_currentAngle) > Mathf.Abs(rotTarget) * ArmLatchThreshold)
+        // Example: RotOut 60 and ArmLatchThreshold 0.4 arm latching once the swing passes 36
+        // degrees, 40% of the stroke from fully open, as on the hand path.
+        if (Mathf.Abs(m_currentAngle) > Mathf.Abs(rotTarget) * (1f - ArmLatchThreshold))
         {
             m_hasOpened = true;
         }
@@ -317,7 +317,10 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         // hinge instead.
         if (TargetFlaregun.m_hingeState == Flaregun.HingeState.Closed)
         {
-            TargetFlaregun.AltGrip = this;
+            if (TargetFlaregun.m_hand != null && TargetFlaregun.m_hand != hand)
+            {
+                TargetFlaregun.AltGrip = this;
+            }
             FunctionalityEnabled = true;
             return;
         }

@@ -181,6 +181,30 @@ public class LadderSightMaker : MonoBehaviour
         TargetSight.Ladder = Ladder;
         TargetSight.Bead = Bead;
 
+        // The settings are checked before the old data is cleared, so a refused bake leaves the
+        // sight as it was.
+        if (UseCustomRangeNames)
+        {
+            if (CustomRangeNames == null || CustomRangeNames.Count == 0)
+            {
+                Debug.LogError("[LadderSightMaker] UseCustomRangeNames is true but CustomRangeNames list is empty!");
+                return;
+            }
+        }
+        else
+        {
+            if (RangeStep <= 0)
+            {
+                Debug.LogError("[LadderSightMaker] RangeStep must be greater than zero!");
+                return;
+            }
+            if (MaxRangeValue < MinRangeValue)
+            {
+                Debug.LogError("[LadderSightMaker] MaxRangeValue cannot be less than MinRangeValue!");
+                return;
+            }
+        }
+
         // Clear old data
         if (TargetSight.RangeNames == null)
         {
@@ -220,14 +244,6 @@ public class LadderSightMaker : MonoBehaviour
         // Generate upright settings
         if (UseCustomRangeNames)
         {
-            if (CustomRangeNames == null || CustomRangeNames.Count == 0)
-            {
-                Debug.LogError("[LadderSightMaker] UseCustomRangeNames is true but CustomRangeNames list is empty!");
-                // This return happens after the lists were cleared and the folded entry added, so
-                // the sight is left holding only that entry.
-                return;
-            }
-
             int customCount = CustomRangeNames.Count;
             for (int i = 0; i < customCount; i++)
             {
@@ -255,17 +271,6 @@ public class LadderSightMaker : MonoBehaviour
         }
         else
         {
-            if (RangeStep <= 0)
-            {
-                Debug.LogError("[LadderSightMaker] RangeStep must be greater than zero!");
-                return;
-            }
-            if (MaxRangeValue < MinRangeValue)
-            {
-                Debug.LogError("[LadderSightMaker] MaxRangeValue cannot be less than MinRangeValue!");
-                return;
-            }
-
             int totalRange = MaxRangeValue - MinRangeValue;
             // Integer division drops a partial last step: min 100, max 1000, step 100 gives 10
             // settings from 100 to 1000, but step 300 gives 4 settings at 100, 400, 700 and 1000.

@@ -39,6 +39,7 @@ public class FlaregunBarrelHandleTests : EngineTest
         r.Gun.m_hingeState = Flaregun.HingeState.Closing;
         Rigs.Steps(1);
         Assert.Equal(Flaregun.HingeState.Open, r.Gun.m_hingeState);
+        Near(60f, Hinge(r));
         Rigs.Steps(60);
         Near(60f, Hinge(r));
         Near(1f, r.Gun.m_hingeLerp);

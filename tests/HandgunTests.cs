@@ -67,6 +67,12 @@ public class AdvancedHandgunHelperTests : EngineTest
 
         Pull(r, 0f);
         Assert.Equal(0.85f, r.Gun.TriggerBreakThreshold);
+
+        // A double action pull cocks the hammer with the seer still released: the slap fix fires.
+        r.Hand.Input.TriggerFloat = 0.9f;
+        r.Gun.CockHammer(false);
+        Rigs.Steps(1);
+        Assert.False(r.Gun.IsHammerCocked);
     }
 
     [Fact]

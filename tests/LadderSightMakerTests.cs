@@ -56,7 +56,7 @@ public class LadderSightMakerTests : EngineTest
     }
 
     [Fact]
-    public void InvalidRangesAreRefusedLeavingOnlyTheFoldedSetting()
+    public void InvalidRangesAreRefusedLeavingTheBakedSettings()
     {
         foreach (System.Action<LadderSightMaker> bad in new System.Action<LadderSightMaker>[]
         {
@@ -65,10 +65,12 @@ public class LadderSightMakerTests : EngineTest
             m => m.UseCustomRangeNames = true,
         })
         {
-            Rigs.LadderRig r = Bake(bad);
-            Assert.Equal(new[] { "Battle" }, r.Sight.RangeNames);
-            Assert.Single(r.Sight.BeadLocalPoses);
-            Assert.Equal(0, r.Sight.Setting);
+            Rigs.LadderRig r = Bake(m => { m.MinRangeValue = 100; m.MaxRangeValue = 200; });
+            bad(r.Maker);
+            r.Maker.BakeToLadderSight();
+            Assert.Equal(new[] { "Battle", "100m", "200m" }, r.Sight.RangeNames);
+            Assert.Equal(3, r.Sight.BeadLocalPoses.Count);
+            Assert.Equal(1, r.Sight.Setting);
         }
     }
 
