@@ -105,10 +105,10 @@ public class StreamlineDecocker : MonoBehaviour
         {
             return false;
         }
-        float num = Vector2.Angle(touchpadAxes, dir);
+        float angle = Vector2.Angle(touchpadAxes, dir);
         // Each direction covers a 90 degree wedge, 45 degrees either side, so neighbouring
         // directions meet at the diagonals without overlapping.
-        if (num > 45f)
+        if (angle > 45f)
         {
             return false;
         }
