@@ -243,7 +243,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         
         // Capacity is floored at 1 to avoid dividing by zero, and the ratio is clamped so an
         // overfilled clip uses the full threshold.
-        float fillPercent = Mathf.Clamp01((float)clip.m_numRounds / (float)Mathf.Max(1, clip.m_capacity));
+        float fillPercent = Mathf.Clamp01((float)clip.m_numRounds / Mathf.Max(1, clip.m_capacity));
         
         if (fillPercent <= 0.5f)
         {

@@ -252,7 +252,7 @@ public class LadderSightMaker : MonoBehaviour
                 {
                     // Names are spread evenly from min to max; with 5 names the fractions are 0,
                     // 0.25, 0.5, 0.75 and 1. A single name gets 0 and sits at the min position.
-                    normalized = (float)i / (float)(customCount - 1);
+                    normalized = (float)i / (customCount - 1);
                 }
 
                 if (UseSpacingCurve && SpacingCurve != null)
@@ -290,7 +290,7 @@ public class LadderSightMaker : MonoBehaviour
                 // by zero.
                 if (totalRange > 0)
                 {
-                    normalized = (float)(currentRange - MinRangeValue) / (float)totalRange;
+                    normalized = (float)(currentRange - MinRangeValue) / totalRange;
                 }
 
                 if (UseSpacingCurve && SpacingCurve != null)

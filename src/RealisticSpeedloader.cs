@@ -486,7 +486,7 @@ public class RealisticSpeedloader : Speedloader
                 }
                 for (int i = 0; i < cylinder.Revolver.Chambers.Length; i++)
                 {
-                        FistVR.FVRFireArmChamber chamber = cylinder.Revolver.Chambers[i];
+                        FVRFireArmChamber chamber = cylinder.Revolver.Chambers[i];
                         if (chamber != null && chamber.IsFull)
                         {
                                 return false;
