@@ -163,7 +163,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
             }
         }
 
-        // Sector coordinates check
+        // Near the lock point: from 15 mm behind it up to fully forward
         bool isNearLockPoint = (currentZ >= weaponLockZ - 0.015f) && (currentZ <= weaponForwardZ);
 
         // Debug logging
@@ -191,7 +191,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
 
         bool shouldEjectNow = false;
 
-        // 1. Spring slam expansion check
+        // 1. Spring slam check
         if (attachedHand == null && EjectOnSpringSlam)
         {
             // The lock point must be crossed from more than 2 mm behind to catch a bolt that
